@@ -68,7 +68,7 @@ namespace MIDIController
             {
                 // The window icon is taken from the executable. Any failure leaves the default
                 // icon.
-                string processPath = Environment.ProcessPath;
+                string processPath = Application.ExecutablePath;
                 if (!string.IsNullOrEmpty(processPath) && File.Exists(processPath))
                 {
                     this.Icon = Icon.ExtractAssociatedIcon(processPath);
@@ -715,7 +715,7 @@ namespace MIDIController
             if (fg == this.Handle) return true;
             if (GetAncestor(fg, GA_ROOT) == this.Handle) return true;
             GetWindowThreadProcessId(fg, out uint pid);
-            if (pid == (uint)Environment.ProcessId) return true;
+            if (pid == (uint)System.Diagnostics.Process.GetCurrentProcess().Id) return true;
             return false;
         }
 
