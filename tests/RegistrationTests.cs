@@ -21,9 +21,13 @@ namespace MIDIController.Tests
                 app.Send(JsonSerializer.Serialize(new { type = "register", code }));
             }
             Assert.True(AppSession.WaitUntil(() => Array.FindAll(app.Lines, l => l.StartsWith("post ")).Length == 3));
-            Assert.All(Array.FindAll(app.Lines, l => l.StartsWith("post ")), line => Assert.Equal(
-                "post {\"type\":\"register-result\",\"success\":false,\"errorMsg\":\"激活码无效、机器码不匹配或已过期！\"}",
-                line.Replace(@"\u6FC0\u6D3B\u7801\u65E0\u6548\u3001\u673A\u5668\u7801\u4E0D\u5339\u914D\u6216\u5DF2\u8FC7\u671F\uFF01", "激活码无效、机器码不匹配或已过期！")));
+            foreach (string line in Array.FindAll(app.Lines, l => l.StartsWith("post ")))
+            {
+                using var result = JsonDocument.Parse(line.Substring("post ".Length));
+                Assert.Equal("register-result", result.RootElement.GetProperty("type").GetString());
+                Assert.False(result.RootElement.GetProperty("success").GetBoolean());
+                Assert.Equal("激活码无效、机器码不匹配或已过期！", result.RootElement.GetProperty("errorMsg").GetString());
+            }
 
             Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\MIDIController")?.GetValue("LicenseKey"));
             using var status = JsonDocument.Parse(MainForm.GetRegistrationStatusJson());

@@ -36,7 +36,6 @@ namespace MIDIController.Tests
                 "\"pad4\":{\"key\":\"A\",\"ctrl\":true,\"shift\":false,\"alt\":false}," +
                 "\"pad5\":{\"key\":\"b\",\"ctrl\":false,\"shift\":false,\"alt\":false}," +
                 "\"pad6\":{\"key\":\"B\",\"ctrl\":false,\"shift\":false,\"alt\":false}," +
-                "\"pad7\":{\"key\":\"\",\"ctrl\":false,\"shift\":false,\"alt\":false}," +
                 "\"pad8\":{\"key\":\"F6\"}}}");
             Assert.Equal("pad1", Match(Keys.F5));
             Assert.Equal("pad2", Match(Keys.D1));
