@@ -7,7 +7,7 @@ namespace MIDIController.Tests
 {
     public class AppTests
     {
-        private static readonly string SettingsFile = Path.Combine(
+        internal static readonly string SettingsFile = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MIDIController", "midi_settings.json");
 
         [Fact]

@@ -10,8 +10,7 @@ namespace MIDIController.Tests
         [Fact]
         public void SavedShortcutsMatchKeysByTheHostsRules()
         {
-            string settingsFile = Path.Combine(
-                System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "MIDIController", "midi_settings.json");
+            string settingsFile = AppTests.SettingsFile;
             AppTests.DeleteIfPresent(settingsFile);
             using var app = new AppSession();
 
