@@ -155,8 +155,8 @@ namespace MIDIController
 
                 // Every candidate documents folder is tried for every host path. Each target is
                 // copied with overwrite, and a failure is logged and skipped so other targets
-                // still get the script. Two candidates may resolve to the same folder, which only
-                // overwrites the same file again.
+                // still get the script, even when the log cannot be written. Two candidates may
+                // resolve to the same folder, which only overwrites the same file again.
                 foreach (string docDir in docDirs)
                 {
                     if (string.IsNullOrEmpty(docDir)) continue;
@@ -176,7 +176,7 @@ namespace MIDIController
                         }
                         catch (Exception ex)
                         {
-                            File.AppendAllText(Path.Combine(appBaseDir, "deploy_script.log"), $"[{DateTime.Now}] Failed deploying to {targetDir}: {ex.Message}\n");
+                            try { File.AppendAllText(Path.Combine(appBaseDir, "deploy_script.log"), $"[{DateTime.Now}] Failed deploying to {targetDir}: {ex.Message}\n"); } catch { }
                         }
                     }
                 }

@@ -7,11 +7,51 @@ namespace MIDIController.Tests
 {
     public class DeployTests
     {
+        private static readonly string Bundled = Path.Combine(AppSession.BaseDirectory, "vst3_midi_controller.js");
+        private static readonly string Log = Path.Combine(AppSession.BaseDirectory, "deploy_script.log");
+
         [Fact]
         public void StartDeploysTheMidiRemoteScriptToEveryDocumentsFolder()
         {
-            string bundled = Path.Combine(AppSession.BaseDirectory, "vst3_midi_controller.js");
-            string log = Path.Combine(AppSession.BaseDirectory, "deploy_script.log");
+            List<string> targets = ClearTargets();
+            AppTests.DeleteIfPresent(Log);
+
+            using var app = new AppSession();
+
+            string logText = File.ReadAllText(Log);
+            foreach (string target in targets)
+            {
+                Assert.Equal(File.ReadAllText(Bundled), File.ReadAllText(target));
+                Assert.Contains("Successfully deployed to: " + target + "\n", logText);
+            }
+        }
+
+        [Fact]
+        public void StartDeploysToEveryTargetWhenTheLogCannotBeWritten()
+        {
+            List<string> targets = ClearTargets();
+            AppTests.DeleteIfPresent(Log);
+            // A folder in the log's place makes every log write fail, as an unwritable
+            // application folder does for a user who is not root.
+            Directory.CreateDirectory(Log);
+            try
+            {
+                using (new AppSession())
+                {
+                }
+                foreach (string target in targets)
+                {
+                    Assert.Equal(File.ReadAllText(Bundled), File.ReadAllText(target));
+                }
+            }
+            finally
+            {
+                Directory.Delete(Log);
+            }
+        }
+
+        private static List<string> ClearTargets()
+        {
             string profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             var targets = new List<string>();
             foreach (string documents in new[]
@@ -30,16 +70,7 @@ namespace MIDIController.Tests
                     targets.Add(target);
                 }
             }
-            AppTests.DeleteIfPresent(log);
-
-            using var app = new AppSession();
-
-            string logText = File.ReadAllText(log);
-            foreach (string target in targets)
-            {
-                Assert.Equal(File.ReadAllText(bundled), File.ReadAllText(target));
-                Assert.Contains("Successfully deployed to: " + target + "\n", logText);
-            }
+            return targets;
         }
     }
 }
