@@ -10,7 +10,6 @@ using System.Globalization;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using MIDIController;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 
@@ -448,10 +447,10 @@ namespace MIDIController
         }
 
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Ansi)]
-        private static extern System.IntPtr LoadLibrary(string lpFileName);
+        private static extern IntPtr LoadLibrary(string lpFileName);
 
         [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern bool FreeLibrary(System.IntPtr hModule);
+        private static extern bool FreeLibrary(IntPtr hModule);
 
         private static bool IsDriverDllAvailable()
         {
@@ -459,8 +458,8 @@ namespace MIDIController
             {
                 // The driver DLL is loaded once only to see whether it exists, then freed right
                 // away. A missing DLL means the driver port is never attempted.
-                System.IntPtr hModule = LoadLibrary("teVirtualMIDI64.dll");
-                if (hModule != System.IntPtr.Zero)
+                IntPtr hModule = LoadLibrary("teVirtualMIDI64.dll");
+                if (hModule != IntPtr.Zero)
                 {
                     FreeLibrary(hModule);
                     return true;
