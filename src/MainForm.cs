@@ -230,12 +230,11 @@ namespace MIDIController
                     ShowVirtualMidiSetupNotice();
                 }
 
-                bool isInternalMidi = !isWindowsMidiLoopbackSuccess && isInternalMidiSuccess;
                 string midiHostConfigJson = JsonSerializer.Serialize(new
                 {
                     windowsMidiEndpoint = isWindowsMidiLoopbackSuccess,
                     autoConnectMidiPortName,
-                    virtualMidiDriver = isInternalMidi
+                    virtualMidiDriver = isInternalMidiSuccess
                 });
 
                 // LoadSettingsFromFile returns the literal text "null" when no file exists, so the
@@ -326,12 +325,11 @@ namespace MIDIController
                                         // as the "reload" window action. The current page learns
                                         // the outcome from the register-result message posted
                                         // below.
-                                        string scriptId2 = await webView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync($"window.__MIDI_SAVED_SETTINGS__ = {savedSettings}; " +
+                                        _initScriptId = await webView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync($"window.__MIDI_SAVED_SETTINGS__ = {savedSettings}; " +
                                             $"window.__INTERNAL_MIDI_ENABLED__ = {(isInternalMidiSuccess ? "true" : "false")}; " +
                                             $"window.__MIDI_HOST_CONFIG__ = {midiHostConfigJson}; " +
                                             $"window.__AUTO_CONNECT_MIDI_PORT_NAME__ = {JsonSerializer.Serialize(autoConnectMidiPortName)}; " +
                                             $"window.__REGISTRATION_STATUS__ = {newStatus};");
-                                        _initScriptId = scriptId2;
                                     }
                                     var res = new
                                     {
@@ -357,17 +355,15 @@ namespace MIDIController
                 // The saved settings, host config and registration status are inserted as raw JSON
                 // text. Each must stay a valid JavaScript expression or the whole startup script
                 // fails. Version, port name and status go through a string literal or
-                // JsonSerializer for the same reason.
-                string scriptId = await webView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(
+                // JsonSerializer for the same reason. The id is kept so that a later successful
+                // registration can replace this script instead of adding a second one.
+                _initScriptId = await webView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(
                     $"window.__APP_CURRENT_VERSION__ = \"{CURRENT_VERSION}\"; " +
                     $"window.__MIDI_SAVED_SETTINGS__ = {savedSettings}; " +
                     $"window.__INTERNAL_MIDI_ENABLED__ = {(isInternalMidiSuccess ? "true" : "false")}; " +
                     $"window.__MIDI_HOST_CONFIG__ = {midiHostConfigJson}; " +
                     $"window.__AUTO_CONNECT_MIDI_PORT_NAME__ = {JsonSerializer.Serialize(autoConnectMidiPortName)}; " +
                     $"window.__REGISTRATION_STATUS__ = {initialStatus};");
-                // The id is kept so that a later successful registration can replace this script
-                // instead of adding a second one.
-                _initScriptId = scriptId;
 
                 webView.CoreWebView2.PermissionRequested += (s, e) =>
                 {
